@@ -486,7 +486,7 @@ namespace SOLNOTEC.SDK.Host
             return handleApplyConfigurationItemsReturn();
         }
 
-        protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        public override void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke("establishConfiguration()");
             CPLLCIO.fillIn(Definition.Args.Definition.Items);
