@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
@@ -79,7 +80,7 @@ namespace SOLNOTEC.SDK.Extension
                 if (!Attributes.TryGetValue(value.Key, out attribute))
                     continue;
 
-                string text = Convert.ToString(value.Value?.Value, System.Globalization.CultureInfo.InvariantCulture);
+                string text = Convert.ToString(value.Value?.Value, CultureInfo.InvariantCulture);
                 if (text != attribute.Value)
                 {
                     attribute.Value = text;
