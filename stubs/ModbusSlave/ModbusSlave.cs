@@ -66,7 +66,7 @@ public class ModbusSlave : IDisposable
         catch (SocketException)
         {
         }
-        catch (ObjectDisposedException)
+        catch (InvalidOperationException)
         {
         }
     }
