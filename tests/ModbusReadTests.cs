@@ -24,28 +24,29 @@ namespace ModbusReadTests
             slave.Set("input", 3, 4);
 
             using var host = new Host();
-            Assert.Null(host.apply("Host=127.0.0.1", "Port=" + slave.Port, "SlaveID=1", row, "Event2=Level | holding | 40 | > 100", "Event3=Count | input | 3", "Event4=Bad | coils | 1"));
-            Assert.Equal(new[] { "Event1", "Event2", "Event3", "Event4" }, host.Args.Definition.Events.Keys);
+            Assert.Null(host.apply("Host=127.0.0.1", "Port=" + slave.Port, "SlaveID=1", row, "Event2=Level | holding | 40 | > 100", "Event3=Count | input | 3", "Event4=Valve | coils | 6", "Event5=Bad | relay | 1"));
+            Assert.Equal(new[] { "Event1", "Event2", "Event3", "Event4", "Event5" }, host.Args.Definition.Events.Keys);
             Assert.True(host.waitFor(() => true.Equals(host.Values.GetValueOrDefault("Online"))));
             Assert.Empty(host.Events);
 
             slave.Set("coil", 5, 1);
             slave.Set("holding", 40, 150);
             slave.Set("input", 3, 7);
+            slave.Set("coil", 6, 1);
             host.pollNow();
-            Assert.True(host.waitFor(() => host.Events.Count == 3));
-            Assert.Equal(new[] { "Event1", "Event2", "Event3" }, host.Events);
+            Assert.True(host.waitFor(() => host.Events.Count == 4));
+            Assert.Equal(new[] { "Event1", "Event2", "Event3", "Event4" }, host.Events);
 
             slave.Set("holding", 40, 160);
             slave.Set("input", 3, 8);
             host.pollNow();
-            Assert.True(host.waitFor(() => host.Events.Count == 4));
-            Assert.Equal("Event3", host.Events[3]);
+            Assert.True(host.waitFor(() => host.Events.Count == 5));
+            Assert.Equal("Event3", host.Events[4]);
 
             slave.Dispose();
             host.pollNow();
             Assert.True(host.waitFor(() => false.Equals(host.Values["Online"])));
-            Assert.Equal(4, host.Events.Count);
+            Assert.Equal(5, host.Events.Count);
         }
 
         [Fact]

@@ -189,7 +189,7 @@ namespace SOLNOTEC.SDK.Host
         /// <summary>
         /// Runs when the retry timer times out. It marks the calling thread as the link thread for
         /// the requested generation, so a linkAgain or linkInBackground made from inside link can
-        /// tell whether it was canceled meanwhile. The mark is cleared in finally even if link
+        /// tell whether it was canceled meanwhile. Its own mark is cleared in finally even if link
         /// throws.
         /// </summary>
         private void linkNow(Action link, int capture)
@@ -216,7 +216,8 @@ namespace SOLNOTEC.SDK.Host
             {
                 lock (_lockLinks)
                 {
-                    _linkThread = null;
+                    if (_linkThread == Thread.CurrentThread)
+                        _linkThread = null;
                 }
             }
         }

@@ -414,8 +414,8 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
                 return null;
             }
 
-            // Accepted spellings are coil, discrete, holding or register, and input.
-            if (Match_Type == "coil")
+            // Accepted spellings are coil or coils, discrete, holding or register, and input.
+            if (Match_Type == "coil" || Match_Type == "coils")
                 Match_Type = "Coils";
             else if (Match_Type == "discrete")
                 Match_Type = "Discrete";
