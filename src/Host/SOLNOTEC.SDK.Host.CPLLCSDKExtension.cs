@@ -44,7 +44,7 @@ namespace SOLNOTEC.SDK.Host
         /// When the link thread cancels itself, this is moved forward so that thread may still ask
         /// again.
         /// </summary>
-        private int _linkThreadID = 0;
+        private int _linkThreadCancel = 0;
         /// <summary>
         /// Set only by linkStopQueue(true); once set, every link entry point returns without doing
         /// anything.
@@ -78,8 +78,8 @@ namespace SOLNOTEC.SDK.Host
             {
                 Entity = this;
                 Base = this;
-                Device = device as SOLNOTECBaseDevice;
-                Settings = settings as CPLLCSDKDeviceSettings;
+                Device = device;
+                Settings = settings;
                 _module = module;
 
                 useNativePools = nativePools(args);
@@ -159,7 +159,7 @@ namespace SOLNOTEC.SDK.Host
                     return;
                 // A link that was canceled from another thread while it ran cannot schedule itself
                 // again.
-                if (_linkThread == Thread.CurrentThread && _linkThreadID != _linkCancel)
+                if (_linkThread == Thread.CurrentThread && _linkThreadCancel != _linkCancel)
                 {
                     onConsole?.Invoke("linkAgain() - ignored after cancelation");
                     return;
@@ -204,7 +204,7 @@ namespace SOLNOTEC.SDK.Host
                     return;
 
                 _linkThread = Thread.CurrentThread;
-                _linkThreadID = capture;
+                _linkThreadCancel = capture;
             }
             try
             {
@@ -254,7 +254,7 @@ namespace SOLNOTEC.SDK.Host
                 // When called from inside a running link, the thread is kept current so its own
                 // follow-up requests are not treated as canceled.
                 if (_linkThread == Thread.CurrentThread)
-                    _linkThreadID = _linkCancel;
+                    _linkThreadCancel = _linkCancel;
 
                 dirtyPolling = _linkPolling;
                 _linkPolling = null;
@@ -291,7 +291,7 @@ namespace SOLNOTEC.SDK.Host
             {
                 if (_linkQuit)
                     return;
-                if (_linkThread == Thread.CurrentThread && _linkThreadID != _linkCancel)
+                if (_linkThread == Thread.CurrentThread && _linkThreadCancel != _linkCancel)
                 {
                     onConsole?.Invoke("linkInBackground() - " + key + " | ignored after cancelation");
                     return;
@@ -302,7 +302,7 @@ namespace SOLNOTEC.SDK.Host
                     _linkCancel += 1;
 
                     if (_linkThread == Thread.CurrentThread)
-                        _linkThreadID = _linkCancel;
+                        _linkThreadCancel = _linkCancel;
 
                     dirtyPolling = _linkPolling;
                     _linkPolling = null;
@@ -354,7 +354,7 @@ namespace SOLNOTEC.SDK.Host
                 }
 
                 _linkThread = Thread.CurrentThread;
-                _linkThreadID = _linkCancel;
+                _linkThreadCancel = _linkCancel;
             }
             try
             {
@@ -523,14 +523,14 @@ namespace SOLNOTEC.SDK.Host
                 if (pollStarted)
                 {
                     List<string> keysToClear = new List<string>();
-                    foreach (KeyValuePair<string,string> point in eDict)
+                    foreach (KeyValuePair<string,string> error in eDict)
                     {
-                        if (point.Value == CPLLCIO.MDM.InvalidAgain)
-                            keysToClear.Add(point.Key);
+                        if (error.Value == CPLLCIO.MDM.InvalidAgain)
+                            keysToClear.Add(error.Key);
                     }
 
-                    foreach (string keyClr in keysToClear)
-                        eDict.Remove(keyClr);
+                    foreach (string key in keysToClear)
+                        eDict.Remove(key);
 
                     if (keysToClear.Count > 0)
                         onConsole?.Invoke("handleApplyConfigurationItemsReturn() | reapply should succeed");
