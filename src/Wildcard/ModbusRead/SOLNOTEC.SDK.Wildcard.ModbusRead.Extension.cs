@@ -50,7 +50,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
         {
             try
             {
-                onConsole?.Invoke(string.Format("Extension({0}) | isTesting = {1}", "SOLNOTEC.SDK.Wildcard.ModbusRead", isTesting));
+                onConsole?.Invoke(string.Format("Extension({0}) | isTesting = {1}", _module, isTesting));
 
                 Modbus = new SOLNOTECModbus();
                 Modbus.onConsole = isTesting ? toConsole : null;
@@ -106,7 +106,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
 
         public override void debuggingChanged(bool on)
         {
-            onConsole?.Invoke(string.Format("debuggingChanged({0}) - {1}", "SOLNOTEC.SDK.Wildcard.ModbusRead", on));
+            onConsole?.Invoke(string.Format("debuggingChanged({0}) - {1}", _module, on));
 
             if (Modbus != null)
                 Modbus.onConsole = on ? toConsole : null;
@@ -270,7 +270,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
             {
                 bool invoked = device.trigger(memberID);
 
-                onConsole?.Invoke(string.Format("doPoll() | triggered | {0} | {1} | {2}", "SOLNOTEC.SDK.Wildcard.ModbusRead", memberID, invoked));
+                onConsole?.Invoke(string.Format("doPoll() | triggered | {0} | {1} | {2}", _module, memberID, invoked));
             }
         }
 
@@ -280,7 +280,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
         /// </summary>
         private void handleDevice(bool connectionGood)
         {
-            onConsole?.Invoke(string.Format("handleDevice({0}) | {1} | isAvailable = {2}", "SOLNOTEC.SDK.Wildcard.ModbusRead", connectionGood, Device.isAvailable));
+            onConsole?.Invoke(string.Format("handleDevice({0}) | {1} | isAvailable = {2}", _module, connectionGood, Device.isAvailable));
 
             if ((Device.isAvailable == connectionGood) || _cancellation)
                 return;
@@ -296,7 +296,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
         /// </summary>
         private int? getValue(byte slaveID, string Match_Type, int Number)
         {
-            onConsole?.Invoke(string.Format("getValue({0}) | {1} | {2}", "SOLNOTEC.SDK.Wildcard.ModbusRead", Match_Type, Number));
+            onConsole?.Invoke(string.Format("getValue({0}) | {1} | {2}", _module, Match_Type, Number));
 
             switch (Match_Type)
             {
@@ -399,7 +399,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
         /// </summary>
         private PointInfo handleValue(int MemberID, string[] values)
         {
-            onConsole?.Invoke(string.Format("handleValue({0}) | {1}", "SOLNOTEC.SDK.Wildcard.ModbusRead", MemberID));
+            onConsole?.Invoke(string.Format("handleValue({0}) | {1}", _module, MemberID));
 
             string Entry = values.Length > 0 ? values[0].Trim() : string.Empty;
             string Match_Type = values.Length > 1 ? values[1].Trim().ToLowerInvariant() : string.Empty;
@@ -409,7 +409,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
             if (Entry == string.Empty)
             {
                 if (Match_Type != string.Empty || Number != string.Empty || Scale != string.Empty)
-                    onConsole?.Invoke(string.Format("handleValue({0}) | {1} | empty Entry but non-empty Match Type, Number, or Scale", "SOLNOTEC.SDK.Wildcard.ModbusRead", MemberID));
+                    onConsole?.Invoke(string.Format("handleValue({0}) | {1} | empty Entry but non-empty Match Type, Number, or Scale", _module, MemberID));
 
                 return null;
             }
@@ -426,14 +426,14 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
 
             if (Match_Type != "Coils" && Match_Type != "Discrete" && Match_Type != "Holding" && Match_Type != "Input")
             {
-                onConsole?.Invoke(string.Format("handleValue({0}) | {1} | in {2} found unrecognized Match Type {3}", "SOLNOTEC.SDK.Wildcard.ModbusRead", MemberID, Entry, Match_Type));
+                onConsole?.Invoke(string.Format("handleValue({0}) | {1} | in {2} found unrecognized Match Type {3}", _module, MemberID, Entry, Match_Type));
                 return null;
             }
 
             int NumberInt;
             if (!int.TryParse(Number, NumberStyles.Integer, CultureInfo.InvariantCulture, out NumberInt) || NumberInt < 0 || NumberInt > 65535)
             {
-                onConsole?.Invoke(string.Format("handleValue({0}) | {1} | in {2} found invalid point Number {3}", "SOLNOTEC.SDK.Wildcard.ModbusRead", MemberID, Entry, Number));
+                onConsole?.Invoke(string.Format("handleValue({0}) | {1} | in {2} found invalid point Number {3}", _module, MemberID, Entry, Number));
                 return null;
             }
 
@@ -462,7 +462,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
                     point.Operand = 0;
                 else
                 {
-                    onConsole?.Invoke(string.Format("handleValue({0}) | {1} | in {2} found unrecognized Scale {3}", "SOLNOTEC.SDK.Wildcard.ModbusRead", MemberID, Entry, Scale));
+                    onConsole?.Invoke(string.Format("handleValue({0}) | {1} | in {2} found unrecognized Scale {3}", _module, MemberID, Entry, Scale));
                     return null;
                 }
 
@@ -491,7 +491,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
             // The operand must fit the 0..65535 range a register can hold.
             if (!int.TryParse(Scale, NumberStyles.Integer, CultureInfo.InvariantCulture, out ScaleInt) || ScaleInt < 0 || ScaleInt > 65535)
             {
-                onConsole?.Invoke(string.Format("handleValue({0}) | {1} | in {2} found unrecognized Operand {3}", "SOLNOTEC.SDK.Wildcard.ModbusRead", MemberID, Entry, Scale));
+                onConsole?.Invoke(string.Format("handleValue({0}) | {1} | in {2} found unrecognized Operand {3}", _module, MemberID, Entry, Scale));
                 return null;
             }
 
@@ -503,7 +503,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
         {
             try
             {
-                onConsole?.Invoke(string.Format("ApplyConfigurationItems({0},{1}) | {2}", "SOLNOTEC.SDK.Wildcard.ModbusRead", action, stepId));
+                onConsole?.Invoke(string.Format("ApplyConfigurationItems({0},{1}) | {2}", _module, action, stepId));
 
                 if (stepId == "EstablishedViewInitialStep")
                     return null;
