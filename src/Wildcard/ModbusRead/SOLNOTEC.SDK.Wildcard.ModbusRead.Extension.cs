@@ -246,18 +246,18 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
                     if (!value.HasValue)
                         continue;
 
-                    // For a row without a Scale, other means the value changed since the last
+                    // For a row without a Scale, condition means the value changed since the last
                     // reading. For a comparison row, it is the comparison result against Operand.
-                    bool other = point.Scale == string.Empty ? (point.Value.HasValue && (point.Value.Value != value.Value)) : valueCheck(point.Scale, value.Value, point.Operand);
+                    bool condition = point.Scale == string.Empty ? (point.Value.HasValue && (point.Value.Value != value.Value)) : valueCheck(point.Scale, value.Value, point.Operand);
 
                     // Nothing fires on a row's first reading, since Value is still null. A
                     // comparison row fires only on a false-to-true edge. Example with "> 100":
                     // readings 90, 150, 160, 80, 120 fire at 150 and 120 only. A row without a
                     // Scale fires on every change, e.g. 5 then 7.
-                    if (point.Value != null && other && !(point.Scale != string.Empty && point.Other))
+                    if (point.Value != null && condition && !(point.Scale != string.Empty && point.Condition))
                         triggers.Add(point.MemberID);
 
-                    point.Other = other;
+                    point.Condition = condition;
                     point.Value = value.Value;
                 }
             }
@@ -366,10 +366,9 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
         {
             onConsole?.Invoke("applyPoints()");
 
-            int v;
             var points = new List<PointInfo>();
 
-            for (v = 1; v <= device.Number; v++)
+            for (int v = 1; v <= device.Number; v++)
             {
                 string[] values = device.getValues(v);
 
@@ -472,14 +471,14 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
             // Two-character operators come before the one-character ones they start with. Thus ">=
             // 100" becomes ">=" with operand 100, not ">" with "= 100". Text without an operator,
             // e.g. "250", is treated as "==" 250.
-            string[] scaling = new string[] { "!=", ">=", "<=", ">", "<", "==" };
+            string[] comparisons = new string[] { "!=", ">=", "<=", ">", "<", "==" };
 
-            foreach (string choices in scaling)
+            foreach (string comparison in comparisons)
             {
-                if (Scale.StartsWith(choices, StringComparison.Ordinal))
+                if (Scale.StartsWith(comparison, StringComparison.Ordinal))
                 {
-                    point.Scale = choices;
-                    Scale = Scale.Substring(choices.Length).Trim();
+                    point.Scale = comparison;
+                    Scale = Scale.Substring(comparison.Length).Trim();
                     break;
                 }
             }
@@ -593,7 +592,7 @@ namespace SOLNOTEC.SDK.Wildcard.ModbusRead
             /// Previous comparison or change result; for comparison rows it suppresses repeat
             /// firing while the condition stays true.
             /// </summary>
-            public bool Other;
+            public bool Condition;
         }
     }
 }
