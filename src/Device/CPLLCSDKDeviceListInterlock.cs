@@ -2,7 +2,6 @@
  * Builds its button list as an interlock list, then passes through that list's current selection
  * and mode changes, logging to the console.
  */
-using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Extension;
 
 namespace SOLNOTEC.SDK.Device {
